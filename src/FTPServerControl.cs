@@ -319,14 +319,11 @@ namespace LightFTPServer
 					FieldInfo fieldinfo = client.GetType().GetField("m_ClientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
 					try
 					{
-						if(!clientAuthenticationToken.boolisMACClient)
+						Socket s = (Socket)fieldinfo.GetValue(client);
+						if(s.Connected) // write goodbye if stream is not shutdown
 						{
-							Socket s = (Socket)fieldinfo.GetValue(client);
-							if(s.Connected) // write goodbye if stream is not shutdown
-							{
-								WriteControl("221 Goodbye!");	
-								client.Close();
-							}
+							WriteControl("221 Goodbye!");	
+							client.Close();
 						}
 					}
 					catch(SocketException)

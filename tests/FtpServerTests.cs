@@ -173,5 +173,13 @@ namespace LightFTPServer.Tests
             Assert.Contains(" a.txt\r\n", Receive("LIST", Active().AcceptTcpClient));
             Assert.Contains(" a.txt\r\n", Receive("NLST", Active().AcceptTcpClient));
         }
+
+        [Fact]
+        public void QuitSaysGoodbyeAndCloses()
+        {
+            Login();
+            Assert.Equal("221 Goodbye!", Send("QUIT"));
+            Assert.Null(reader.ReadLine());
+        }
     }
 }
