@@ -188,6 +188,8 @@ namespace LightFTPServer
 						if (arguments != null)
 						{
 							filename = arguments.Replace("\0", "").Trim();
+							if (filename.IndexOf("/") < 0)
+								filename = (currentDirectory + "/" + filename).Replace("//", "/");
 						}
 						else
 						{
@@ -521,7 +523,7 @@ namespace LightFTPServer
 				{
 					if(currentDirectory[currentDirectory.Length -1] == '/')
 					{
-						absolutefile = file;
+						absolutefile = currentDirectory + file;
 					}
 					else
 					{

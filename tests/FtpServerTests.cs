@@ -165,6 +165,16 @@ namespace LightFTPServer.Tests
         }
 
         [Fact]
+        public void SizeOfABareNameLooksInTheCurrentFolder()
+        {
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
+            Login();
+            Send("CWD " + folder);
+            Assert.Equal("213 5", Send("SIZE a.txt"));
+            Assert.StartsWith("550 ", Send("SIZE"));
+        }
+
+        [Fact]
         public void ListAndNlstGoThroughPort()
         {
             File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
