@@ -175,6 +175,7 @@ namespace LightFTPServer
 						raw_ip = raw_ip.Replace(',', '.');
 						clientIP = PortParseIP(raw_ip);
 						clientPort = PortParsePort(raw_ip);
+						passive = false;
 						WriteControl("200 Port command okay. " + clientIP.ToString() + ":" + clientPort.ToString());
 						break;
 

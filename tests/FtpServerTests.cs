@@ -60,6 +60,13 @@ namespace LightFTPServer.Tests
             Assert.Equal("230 Logged in.", Send("PASS <PASSWORD>"));
         }
 
+        void LoginInFolderWithAFile()
+        {
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
+            Login();
+            Assert.StartsWith("250 ", Send("CWD " + folder));
+        }
+
         // Reads one reply; the lines of a multi-line reply are joined by '\n'.
         string Reply()
         {
@@ -167,9 +174,7 @@ namespace LightFTPServer.Tests
         [Fact]
         public void SizeOfABareNameLooksInTheCurrentFolder()
         {
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
-            Login();
-            Send("CWD " + folder);
+            LoginInFolderWithAFile();
             Assert.Equal("213 5", Send("SIZE a.txt"));
             Assert.StartsWith("550 ", Send("SIZE"));
         }
@@ -177,11 +182,18 @@ namespace LightFTPServer.Tests
         [Fact]
         public void ListAndNlstGoThroughPort()
         {
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
-            Login();
-            Send("CWD " + folder);
+            LoginInFolderWithAFile();
             Assert.Contains(" a.txt\r\n", Receive("LIST", Active().AcceptTcpClient));
             Assert.Contains(" a.txt\r\n", Receive("NLST", Active().AcceptTcpClient));
+        }
+
+        [Fact]
+        public void PortAfterPasvIsUsed()
+        {
+            LoginInFolderWithAFile();
+            TcpClient passive = Passive();
+            Assert.Contains(" a.txt\r\n", Receive("LIST", () => passive));
+            Assert.Contains(" a.txt\r\n", Receive("LIST", Active().AcceptTcpClient));
         }
 
         [Fact]
