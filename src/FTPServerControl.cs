@@ -196,7 +196,7 @@ namespace LightFTPServer
 						{
 							filename = arguments;
 						}
-						if (File.Exists(filename))
+						if (File.Exists(filename) && AllowAccessToDirectory(DirectoryOfFile(filename)))
 						{
 							FileInfo fi = new FileInfo(filename);
 							string SizeInBytes = fi.Length.ToString();
@@ -425,7 +425,7 @@ namespace LightFTPServer
 		private bool DeleteFile(String file)
 		{
 			if(file.IndexOf("/") >= 0 || file.IndexOf("..") >= 0)
-				if(!AllowAccessToDirectory(file.Substring(0, file.LastIndexOf("/"))))
+				if(!AllowAccessToDirectory(DirectoryOfFile(file)))
 					return false;
 
 			try
@@ -456,8 +456,11 @@ namespace LightFTPServer
 				if(file.IndexOf("/") < 0)
 					file = currentDirectory + "/" + file;
 
-				if(!AllowAccessToDirectory(file.Substring(0, file.LastIndexOf("/"))))
+				if(!AllowAccessToDirectory(DirectoryOfFile(file)))
+				{
+					s.Close();
 					return false;
+				}
 				
 				file = file.Replace("/", "\\");
 				if(fileType == FtpType.Binary || fileType == FtpType.Image)
@@ -494,6 +497,7 @@ namespace LightFTPServer
 			catch(Exception)
 			{
 				logOutput.WriteLine("UploadFile failed on file \"" + file);
+				s.Close();
 				return false;
 			}
 		}
@@ -507,8 +511,9 @@ namespace LightFTPServer
 				string absolutefile = null;
 				if(file.IndexOf("/") >= 0) 
 				{
-					if(!AllowAccessToDirectory(file.Substring(0, file.LastIndexOf("/")))) 
+					if(!AllowAccessToDirectory(DirectoryOfFile(file))) 
 					{
+						s.Close();
 						return false;
 					}                    
 					if(clientAuthenticationToken.boolisMACClient)
@@ -522,6 +527,11 @@ namespace LightFTPServer
 				}
 				else
 				{
+					if(!AllowAccessToDirectory(DirectoryOfFile(file)))
+					{
+						s.Close();
+						return false;
+					}
 					if(currentDirectory[currentDirectory.Length -1] == '/')
 					{
 						absolutefile = currentDirectory + file;
@@ -571,10 +581,20 @@ namespace LightFTPServer
 				}
 			} catch(Exception) {
 				if(fw != null) fw.Close();
+				s.Close();
 				return false;
 			}
 		}
 		
+		/// <summary>
+		/// Directory part of a file argument, up to its last '/' or '\'; a name without '/' lies in the current directory.
+		/// </summary>
+		private string DirectoryOfFile(string file) {
+			if(file.IndexOf("/") < 0)
+				file = currentDirectory + "/" + file;
+			return file.Substring(0, file.LastIndexOfAny(new char[] {'/', '\\'}));
+		}
+
 		private bool AllowAccessToDirectory(string directory) {
 			if(directory.LastIndexOf("..") >= 1) 
 				return false;

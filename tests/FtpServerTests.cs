@@ -180,6 +180,31 @@ namespace LightFTPServer.Tests
         }
 
         [Fact]
+        public void NamesWithTwoDotsStayBelowTheCurrentFolder()
+        {
+            LoginInFolderWithAFile();
+            Directory.CreateDirectory(folder + "/sub");
+            File.WriteAllText(folder + "/sub/b..txt", "");
+            Send("CWD sub");
+            TcpClient upload = Passive();
+            Assert.StartsWith("150 ", Send("STOR ..\\up.txt"));
+            upload.Close();
+            Assert.StartsWith("550 ", Reply());
+            Assert.False(File.Exists(folder + "/up.txt"));
+            using (TcpClient download = Passive())
+            {
+                Assert.StartsWith("150 ", Send("RETR ..\\a.txt"));
+                Assert.StartsWith("550 ", Reply());
+            }
+            Assert.StartsWith("550 ", Send("SIZE ..\\a.txt"));
+            Assert.StartsWith("550 ", Send("SIZE " + folder + "/sub/../a.txt"));
+            Assert.StartsWith("550 ", Send("DELE ..\\a.txt"));
+            Assert.True(File.Exists(folder + "/a.txt"));
+            Assert.StartsWith("250 ", Send("DELE b..txt"));
+            Assert.False(File.Exists(folder + "/sub/b..txt"));
+        }
+
+        [Fact]
         public void ListAndNlstGoThroughPort()
         {
             LoginInFolderWithAFile();
