@@ -852,7 +852,8 @@ namespace LightFTPServer
 						raw = Encoding.UTF8.GetString(buff);
 						while(raw.IndexOf((char)10) < 0 && raw[0] != 0) {
 							buff = new byte[64];
-							client.GetStream().Read(buff, 0, buff.Length);
+							if(client.GetStream().Read(buff, 0, buff.Length) == 0) // the client closed in mid-line
+								return "";
 							raw += Encoding.UTF8.GetString(buff);
 						}
 						if(raw.Length == 64 && raw[0] == 0)

@@ -228,5 +228,15 @@ namespace LightFTPServer.Tests
             Assert.Equal("221 Goodbye!", Send("QUIT"));
             Assert.Null(reader.ReadLine());
         }
+
+        [Fact]
+        public void ClosingInMidLineEndsTheSession()
+        {
+            Login();
+            control.GetStream().Write(Encoding.ASCII.GetBytes("NOOP"), 0, 4);
+            control.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal("221 Goodbye!", reader.ReadLine());
+            Assert.Null(reader.ReadLine());
+        }
     }
 }
