@@ -262,6 +262,7 @@ namespace LightFTPServer
 							WriteControl("226 Transfer completed.");
 						else
 							WriteControl("550 No such file or directory");
+						pos = 0;
 						break;
 					case "STOR" :
 						if(UploadFile(arguments, this.type))

@@ -167,6 +167,8 @@ namespace LightFTPServer.Tests
             Assert.StartsWith("350 ", Send("REST 5"));
             download = Passive();
             Assert.Equal(Encoding.ASCII.GetString(content, 5, 3), Receive("RETR " + path, () => download));
+            download = Passive();
+            Assert.Equal(Encoding.ASCII.GetString(content), Receive("RETR " + path, () => download));
             Assert.StartsWith("250 ", Send("DELE " + path));
             Assert.False(File.Exists(path));
         }
