@@ -676,7 +676,7 @@ namespace LightFTPServer
 
 			if(absolutedirectory.Length == 0) absolutedirectory = "/";
 
-			if(absolutedirectory.IndexOf(".") >= 0)
+			if(absolutedirectory.IndexOf("..") >= 0)
 				return false;
 
 			if(clientAuthenticationToken.RestrictHomeDirectory) { // limit access to home directory

@@ -145,6 +145,8 @@ namespace LightFTPServer.Tests
             Assert.Equal("250 \"" + folder + "\" is new cwd.", Send("CDUP"));
             Assert.StartsWith("250 ", Send("RMD sub"));
             Assert.False(Directory.Exists(Path.Combine(folder, "sub")));
+            Assert.StartsWith("257 ", Send("MKD v1.0"));
+            Assert.StartsWith("250 ", Send("CWD v1.0"));
         }
 
         [Fact]
