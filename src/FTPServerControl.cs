@@ -606,6 +606,8 @@ namespace LightFTPServer
 				string directorycheck = absolutedirectory.Substring(0, clientAuthenticationToken.HomeDirectory.Length);
 				if(directorycheck != clientAuthenticationToken.HomeDirectory) // can only access home directory
 					return false;
+				if(absolutedirectory.Length > directorycheck.Length && !directorycheck.EndsWith("/") && absolutedirectory[directorycheck.Length] != '/') // nor a sibling whose name starts with it
+					return false;
 			}
 			return true;
 		}
@@ -617,6 +619,8 @@ namespace LightFTPServer
 					return false;
 				string directorycheck = absoluteDirectory.Substring(0, clientAuthenticationToken.HomeDirectory.Length);
 				if(directorycheck != clientAuthenticationToken.HomeDirectory) // can only access home directory
+					return false;
+				if(absoluteDirectory.Length > directorycheck.Length && !directorycheck.EndsWith("/") && absoluteDirectory[directorycheck.Length] != '/') // nor a sibling whose name starts with it
 					return false;
 			}
 			try {
@@ -684,6 +688,8 @@ namespace LightFTPServer
 					return false;
 				string directorycheck = absolutedirectory.Substring(0, clientAuthenticationToken.HomeDirectory.Length);
 				if(directorycheck != clientAuthenticationToken.HomeDirectory) // can only access home directory
+					return false;
+				if(absolutedirectory.Length > directorycheck.Length && !directorycheck.EndsWith("/") && absolutedirectory[directorycheck.Length] != '/') // nor a sibling whose name starts with it
 					return false;
 			}
 			try {
