@@ -131,7 +131,7 @@ namespace LightFTPServer
 
 			// controls the majority of Light FTP's operations ----------------------------------------
 			str = ReadControl();
-			while(str.ToUpper().IndexOf("QUIT") < 0 && str.Length != 0)	// loop until quit or a bogus message
+			while(str.ToUpper().IndexOf("QUIT") != 0 && str.Length != 0)	// loop until quit or a bogus message
 			{
 				string command;
 				string arguments;
@@ -218,8 +218,7 @@ namespace LightFTPServer
 						attachToPortSuccessful = false;
 						while(attachToPortSuccessful == false) {
 							try {
-							Interlocked.Increment(ref passivePort);
-							passiveSocket = new TcpListener(LightFTPServer.Listener.myCurrentActiveIP, passivePort);
+							passiveSocket = new TcpListener(LightFTPServer.Listener.myCurrentActiveIP, Interlocked.Increment(ref passivePort));
 							passive = true;
 							passiveSocket.Start();
 							attachToPortSuccessful = true;
@@ -229,7 +228,7 @@ namespace LightFTPServer
 							Interlocked.Increment(ref passivePort);
 							}
 						}
-						WriteControl("227 Entering Passive Mode (" + GetPasvConnectionString(LightFTPServer.Listener.myCurrentActiveIP.ToString(), passivePort) + ")");
+						WriteControl("227 Entering Passive Mode (" + GetPasvConnectionString(LightFTPServer.Listener.myCurrentActiveIP.ToString(), ((IPEndPoint)passiveSocket.LocalEndpoint).Port) + ")");
 						break;
 
 					case "CWD" :
@@ -341,7 +340,7 @@ namespace LightFTPServer
 				try
 				{
 					FieldInfo fieldinfo = client.GetType().GetField("m_ClientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
-					if(clientAuthenticationToken != null && !clientAuthenticationToken.boolisMACClient)
+					if(clientAuthenticationToken == null || !clientAuthenticationToken.boolisMACClient)
 					{
 						Socket s = (Socket)fieldinfo.GetValue(client);
 						if(s.Connected) // write goodbye if stream is not shutdown
