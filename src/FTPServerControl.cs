@@ -717,7 +717,7 @@ namespace LightFTPServer
 				string dformat = "";
 				DateTime day = d.CreationTime;
 				DateTime day1 = Convert.ToDateTime(day.ToString());
-				dformat = day1.ToString("MMM dd hh:mm");
+				dformat = day1.ToString("MMM dd HH:mm");
 				dirlist = "drwxrwxrwx 2 nobody nobody 0 " + dformat + " " + d.Name + "\r\n";
 				s.Send(Encoding.Default.GetBytes(dirlist));
 			}
@@ -725,13 +725,14 @@ namespace LightFTPServer
 				string dformat = "";
 				DateTime day = f.CreationTime;
 				DateTime day1 = Convert.ToDateTime(day.ToString());
-				dformat = day1.ToString("MMM dd hh:mm");
+				dformat = day1.ToString("MMM dd HH:mm");
 				string inSize = f.Length.ToString();
 				string filename = f.Name;
 				dirlist = "-rwxrwxrwx 1 nobody nobody " + inSize + " " + dformat + " " + filename + "\r\n";
 				s.Send(Encoding.Default.GetBytes(dirlist));
 			}
 			s.Shutdown(SocketShutdown.Both);
+			s.Close();
 		}
 
 		private string FileSize(string hostname, int port, string directory) {
