@@ -389,7 +389,7 @@ namespace LightFTPServer
 				}
 				else
 				{
-					string path = currentDirectory + "/" + directory;
+					string path = (currentDirectory + "/" + directory).Replace("//", "/");
 					Directory.CreateDirectory(path.Replace("/", "\\"));
 					return true;
 				}
@@ -413,7 +413,7 @@ namespace LightFTPServer
 				}
 				else
 				{
-					string path = currentDirectory + "/" + directory;
+					string path = (currentDirectory + "/" + directory).Replace("//", "/");
 					Directory.Delete(path.Replace("/", "\\"));
 					return true;
 				}
@@ -437,7 +437,7 @@ namespace LightFTPServer
 				}
 				else
 				{
-					String newfile = currentDirectory + "/" + file;
+					String newfile = (currentDirectory + "/" + file).Replace("//", "/");
 					newfile = newfile.Replace("/", "\\");
 					File.Delete(newfile);
 					return true;
@@ -454,7 +454,7 @@ namespace LightFTPServer
 			try
 			{
 				if(file.IndexOf("/") < 0)
-					file = currentDirectory + "/" + file;
+					file = (currentDirectory + "/" + file).Replace("//", "/");
 
 				if(!AllowAccessToDirectory(DirectoryOfFile(file)))
 				{
