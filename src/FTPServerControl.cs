@@ -509,13 +509,13 @@ namespace LightFTPServer
 			BinaryReader fw = null;
 			try {
 				string absolutefile = null;
+				if(!AllowAccessToDirectory(DirectoryOfFile(file)))
+				{
+					s.Close();
+					return false;
+				}
 				if(file.IndexOf("/") >= 0) 
 				{
-					if(!AllowAccessToDirectory(DirectoryOfFile(file))) 
-					{
-						s.Close();
-						return false;
-					}                    
 					if(clientAuthenticationToken.boolisMACClient)
 					{
 						absolutefile = file;
@@ -527,11 +527,6 @@ namespace LightFTPServer
 				}
 				else
 				{
-					if(!AllowAccessToDirectory(DirectoryOfFile(file)))
-					{
-						s.Close();
-						return false;
-					}
 					if(currentDirectory[currentDirectory.Length -1] == '/')
 					{
 						absolutefile = currentDirectory + file;
