@@ -709,21 +709,13 @@ namespace LightFTPServer
 
 			string dirlist;
 			foreach(DirectoryInfo d in di.GetDirectories()) { // send directories first
-				string dformat = "";
-				DateTime day = d.CreationTime;
-				DateTime day1 = Convert.ToDateTime(day.ToString());
-				dformat = day1.ToString("MMM dd HH:mm");
+				string dformat = d.CreationTime.ToString("MMM dd HH:mm");
 				dirlist = "drwxrwxrwx 2 nobody nobody 0 " + dformat + " " + d.Name + "\r\n";
 				s.Send(Encoding.Default.GetBytes(dirlist));
 			}
 			foreach(FileInfo f in di.GetFiles()) { // file permissions not implemented, defaults to 'rwxrwxrwx'
-				string dformat = "";
-				DateTime day = f.CreationTime;
-				DateTime day1 = Convert.ToDateTime(day.ToString());
-				dformat = day1.ToString("MMM dd HH:mm");
-				string inSize = f.Length.ToString();
-				string filename = f.Name;
-				dirlist = "-rwxrwxrwx 1 nobody nobody " + inSize + " " + dformat + " " + filename + "\r\n";
+				string dformat = f.CreationTime.ToString("MMM dd HH:mm");
+				dirlist = "-rwxrwxrwx 1 nobody nobody " + f.Length + " " + dformat + " " + f.Name + "\r\n";
 				s.Send(Encoding.Default.GetBytes(dirlist));
 			}
 			s.Shutdown(SocketShutdown.Both);
