@@ -63,7 +63,7 @@ namespace LightFTPServer
 						else
 						{
 							Listener.strIPAddress.Add(str.Substring(0, x));
-							str = str.Substring(str.Substring(0, x).Length+1);
+							str = str.Substring(x+1);
 						}
 					}
 
@@ -148,7 +148,7 @@ namespace LightFTPServer
 				}
 				command = command.Replace("\0", "").Trim(); //get rid of null bytes
 
-				switch(command.ToUpper())
+				switch(command)
 				{
 					case "SYST" : WriteControl("215 Windows_NT"); break;
 					case "PWD"  : WriteControl("257 \"" + currentDirectory + "\" is cwd."); break;
@@ -176,7 +176,7 @@ namespace LightFTPServer
 						clientIP = PortParseIP(raw_ip);
 						clientPort = PortParsePort(raw_ip);
 						passive = false;
-						WriteControl("200 Port command okay. " + clientIP.ToString() + ":" + clientPort.ToString());
+						WriteControl("200 Port command okay. " + clientIP + ":" + clientPort.ToString());
 						break;
 
 					case "LIST" :
@@ -298,8 +298,6 @@ namespace LightFTPServer
 						break;
 						
 					default:
-						if(str.IndexOf(" ") >= 0)
-							str.Substring(0, str.IndexOf(" "));
 						WriteControl("502 " + command + " not implemented.");
 						break;
 				}

@@ -94,7 +94,7 @@ namespace LightFTPServer
          }
          else
          {
-            myCurrentActiveIP = IPAddress.Parse(args[0].ToString());
+            myCurrentActiveIP = IPAddress.Parse(args[0]);
          }
 
          if(libraryname != null && libraryname.Length > 0)
