@@ -544,7 +544,7 @@ namespace LightFTPServer
 						fw.BaseStream.Seek(pos, SeekOrigin.Begin);
 
 						int recv;
-						while((recv = fw.Read(buffer, 0, 8192*4)) > 0)
+						while((recv = fw.Read(buffer, 0, buffer.Length)) > 0)
 							s.Send(buffer, recv, SocketFlags.None);
 
 						fw.Close();
@@ -842,16 +842,16 @@ namespace LightFTPServer
 							return "";
 
 						raw = Encoding.UTF8.GetString(buff);
-						while(raw.IndexOf((char)10) < 0 && raw[0] != 0) {
+						while(raw.IndexOf('\n') < 0 && raw[0] != 0) {
 							buff = new byte[64];
 							if(client.GetStream().Read(buff, 0, buff.Length) == 0) // the client closed in mid-line
 								return "";
 							raw += Encoding.UTF8.GetString(buff);
 						}
-						if(raw.Length == 64 && raw[0] == 0)
+						if(raw.Length == buff.Length && raw[0] == 0)
 							return "";
 
-						raw = raw.Substring(0, raw.IndexOf((char)10));
+						raw = raw.Substring(0, raw.IndexOf('\n'));
 						raw = raw.Trim();
 					
 						if(logOutput != null && clientAuthenticationToken != null) {
