@@ -504,7 +504,7 @@ namespace LightFTPServer
 		private bool RetrieveFile(String file, FtpType fileType) {
 			
 			Socket s = GetClientConnection();
-			BinaryReader fw = null;
+			BinaryReader filereader = null;
 			try {
 				string absolutefile = null;
 				if(!AllowAccessToDirectory(DirectoryOfFile(file)))
@@ -539,15 +539,15 @@ namespace LightFTPServer
 				{
 					if(fileType == FtpType.Binary || fileType == FtpType.Image)
 					{
-						fw = new BinaryReader(new StreamReader(absolutefile).BaseStream);
+						filereader = new BinaryReader(new StreamReader(absolutefile).BaseStream);
 						byte[] buffer = new byte[8192*4];
-						fw.BaseStream.Seek(pos, SeekOrigin.Begin);
+						filereader.BaseStream.Seek(pos, SeekOrigin.Begin);
 
 						int recv;
-						while((recv = fw.Read(buffer, 0, buffer.Length)) > 0)
+						while((recv = filereader.Read(buffer, 0, buffer.Length)) > 0)
 							s.Send(buffer, recv, SocketFlags.None);
 
-						fw.Close();
+						filereader.Close();
 					}
 					else
 					{
@@ -573,7 +573,7 @@ namespace LightFTPServer
 					return false;
 				}
 			} catch(Exception) {
-				if(fw != null) fw.Close();
+				if(filereader != null) filereader.Close();
 				s.Close();
 				return false;
 			}
