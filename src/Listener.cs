@@ -114,10 +114,9 @@ namespace LightFTPServer
                if(logOutput == null)
                   logOutput = new ConsoleLog();
             }
-            catch(Exception asmException)
+            catch(Exception)
             {
                logOutput = new ConsoleLog();
-               asmException.ToString();
             }
          }
          else
