@@ -222,7 +222,7 @@ namespace LightFTPServer
 							passive = true;
 							passiveSocket.Start();
 							attachToPortSuccessful = true;
-							} catch(Exception e) {
+							} catch(Exception) {
 							logOutput.WriteLine("Could not attach passive socket to port \"" + passivePort);
 							attachToPortSuccessful = false;
 							Interlocked.Increment(ref passivePort);
