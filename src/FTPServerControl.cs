@@ -606,15 +606,8 @@ namespace LightFTPServer
 
 		private bool ChangeDirectory(string absoluteDirectory) {
 			if(absoluteDirectory.Length == 0) absoluteDirectory = "/";
-			if(clientAuthenticationToken.RestrictHomeDirectory) { // limit access to home directory
-				if(absoluteDirectory.Length < clientAuthenticationToken.HomeDirectory.Length)
-					return false;
-				string directorycheck = absoluteDirectory.Substring(0, clientAuthenticationToken.HomeDirectory.Length);
-				if(directorycheck != clientAuthenticationToken.HomeDirectory) // can only access home directory
-					return false;
-				if(absoluteDirectory.Length > directorycheck.Length && !directorycheck.EndsWith("/") && absoluteDirectory[directorycheck.Length] != '/') // nor a sibling whose name starts with it
-					return false;
-			}
+			if(!AllowAccessToDirectory(absoluteDirectory))
+				return false;
 			try {
 				DirectoryInfo directory = null;
 				if(!clientAuthenticationToken.boolisMACClient)
@@ -675,15 +668,8 @@ namespace LightFTPServer
 			if(absolutedirectory.IndexOf("..") >= 0)
 				return false;
 
-			if(clientAuthenticationToken.RestrictHomeDirectory) { // limit access to home directory
-				if(absolutedirectory.Length < clientAuthenticationToken.HomeDirectory.Length)
-					return false;
-				string directorycheck = absolutedirectory.Substring(0, clientAuthenticationToken.HomeDirectory.Length);
-				if(directorycheck != clientAuthenticationToken.HomeDirectory) // can only access home directory
-					return false;
-				if(absolutedirectory.Length > directorycheck.Length && !directorycheck.EndsWith("/") && absolutedirectory[directorycheck.Length] != '/') // nor a sibling whose name starts with it
-					return false;
-			}
+			if(!AllowAccessToDirectory(absolutedirectory))
+				return false;
 			try {
 			if(absolutedirectory.IndexOf("//") >= 0) 
 				absolutedirectory = absolutedirectory.Replace("//", "/");
